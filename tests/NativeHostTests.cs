@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Text;
+using Xunit;
+
+namespace nativehost.Tests;
+
+public class NativeHostTests
+{
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
+    // Plays the browser's part: one framed message in, the framed reply out.
+    static string Send(string message)
+    {
+        var start = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Debug/net48/nativehost.exe"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using var process = Process.Start(start)!;
+        var body = Encoding.UTF8.GetBytes(message);
+        process.StandardInput.BaseStream.Write(BitConverter.GetBytes(body.Length));
+        process.StandardInput.BaseStream.Write(body);
+        process.StandardInput.Close();
+        var reply = new BinaryReader(process.StandardOutput.BaseStream);
+        var length = reply.ReadInt32();
+        var text = Encoding.UTF8.GetString(reply.ReadBytes(length));
+        Assert.True(process.WaitForExit(60000));
+        return text;
+    }
+
+    [Fact]
+    public void SignInAnswersFailureWhenTheApiCannotBeReached()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var reply = Send("{\"api\": \"http://127.0.0.1:" + port + "/\", \"domain\": \"example.test\"}");
+
+        Assert.Equal("{\"result\":\"\",\"success\":false}", reply);
+    }
+}
