@@ -209,7 +209,7 @@ namespace nativehost
 
             string[] CN_parts = certCN.Split('\\');
             String usbKeyId = CN_parts[2];
-            this.usbData = "{\"CaSite\":\"10.122.95.136\",\"Cert\":\"" + cert + "\",\"SignData\":\"" + signedData + "\",\"PlainData\":\"" + (randStr + certCN).Replace("\\", "\\\\") + "\"}";
+            this.usbData = "{\"CaSite\":\"10.122.95.136\",\"Cert\":\"" + cert + "\",\"SignData\":\"" + signedData + "\",\"PlainData\":\"" + (randStr + certCN).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
 
             this.connect();
 

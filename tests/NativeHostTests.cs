@@ -28,16 +28,44 @@ public class NativeHostTests
         return text;
     }
 
-    [Fact]
-    public void SignInAnswersFailureWhenTheApiCannotBeReached()
+    static string SignInMessage(int port) =>
+        "{\"api\": \"http://127.0.0.1:" + port + "/\", \"domain\": \"example.test\"}";
+
+    static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
 
-        var reply = Send("{\"api\": \"http://127.0.0.1:" + port + "/\", \"domain\": \"example.test\"}");
+    [Fact]
+    public void SignInAnswersFailureWhenTheApiCannotBeReached()
+    {
+        var reply = Send(SignInMessage(FreePort()));
 
         Assert.Equal("{\"result\":\"\",\"success\":false}", reply);
+    }
+
+    [Fact]
+    public void SignInAnswersTheServersJsonWithTheKeyHolder()
+    {
+        var port = FreePort();
+        var start = new ProcessStartInfo("mono", Path.Combine(Root, "stubs/LoginServer/bin/Debug/net48/LoginServer.exe")
+            + " http://127.0.0.1:" + port + "/") { RedirectStandardOutput = true };
+        using var server = Process.Start(start)!;
+        try
+        {
+            server.StandardOutput.ReadLine();
+
+            var reply = Send(SignInMessage(port));
+
+            Assert.Equal("{\"result\":{\"holder\":\"Test Key Holder\"},\"success\":true}", reply);
+        }
+        finally
+        {
+            server.Kill();
+        }
     }
 }
