@@ -8,14 +8,16 @@ public class NativeHostTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
 
-    // Plays the browser's part: one framed message in, the framed reply out.
-    static string Send(string message)
+    // Plays the browser's part: one framed message in, the framed reply out (with what went to stderr).
+    static (string Reply, string Errors) Send(string message)
     {
         var start = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Debug/net48/nativehost.exe"))
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
+            RedirectStandardError = true,
         };
+        start.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + start.Environment["PATH"];
         using var process = Process.Start(start)!;
         var body = Encoding.UTF8.GetBytes(message);
         process.StandardInput.BaseStream.Write(BitConverter.GetBytes(body.Length));
@@ -25,7 +27,7 @@ public class NativeHostTests
         var length = reply.ReadInt32();
         var text = Encoding.UTF8.GetString(reply.ReadBytes(length));
         Assert.True(process.WaitForExit(60000));
-        return text;
+        return (text, process.StandardError.ReadToEnd());
     }
 
     static string SignInMessage(int port) =>
@@ -43,7 +45,7 @@ public class NativeHostTests
     [Fact]
     public void SignInAnswersFailureWhenTheApiCannotBeReached()
     {
-        var reply = Send(SignInMessage(FreePort()));
+        var (reply, _) = Send(SignInMessage(FreePort()));
 
         Assert.Equal("{\"result\":\"\",\"success\":false}", reply);
     }
@@ -59,7 +61,7 @@ public class NativeHostTests
         {
             server.StandardOutput.ReadLine();
 
-            var reply = Send(SignInMessage(port));
+            var (reply, _) = Send(SignInMessage(port));
 
             Assert.Equal("{\"result\":{\"holder\":\"Test Key Holder\"},\"success\":true}", reply);
         }
@@ -67,5 +69,19 @@ public class NativeHostTests
         {
             server.Kill();
         }
+    }
+
+    [Fact]
+    public void OpenAddressHandsOnlyHttpAddressesToInternetExplorer()
+    {
+        var (reply, errors) = Send("{\"data\": \"https://example.test/page?q=1\"}");
+
+        Assert.Equal("{\"result\":\"parameter is null\",\"success\":false}", reply);
+        Assert.Contains("IExplore.exe: https://example.test/page?q=1", errors);
+
+        (reply, errors) = Send("{\"data\": \"ftp://example.test/file\"}");
+
+        Assert.Equal("{\"result\":\"parameter is null\",\"success\":false}", reply);
+        Assert.DoesNotContain("IExplore.exe", errors);
     }
 }
