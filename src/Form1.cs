@@ -61,12 +61,13 @@ namespace nativehost
             //read the first 4 bytes to determine the complete message lenth
             stdin.Read(bytes, 0, 4);
             length = System.BitConverter.ToInt32(bytes, 0);
-            string input = "";
+            byte[] message = new byte[length];
             //read the restof the message
             for (int i = 0; i < length; i++)
             {
-                input += (char)stdin.ReadByte();
+                message[i] = (byte)stdin.ReadByte();
             }
+            string input = Encoding.UTF8.GetString(message);
             JObject parsedJson = JObject.Parse(input);
             JToken value;
 
@@ -108,12 +109,13 @@ namespace nativehost
             //read the first 4 bytes to determine the complete message lenth
             stdin.Read(bytes, 0, 4);
             length = System.BitConverter.ToInt32(bytes, 0);
-            string input = "";
+            byte[] message = new byte[length];
             //read the restof the message
             for (int i = 0; i < length; i++)
             {
-                input += (char)stdin.ReadByte();
+                message[i] = (byte)stdin.ReadByte();
             }
+            string input = Encoding.UTF8.GetString(message);
             JObject parsedJson = JObject.Parse(input);
             JToken value;
 

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
@@ -9,9 +11,9 @@ public class NativeHostTests
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
 
     // Plays the browser's part: one framed message in, the framed reply out (with what went to stderr).
-    static (string Reply, string Errors) Send(string message)
+    static (string Reply, string Errors) Send(string message, string? exe = null)
     {
-        var start = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Debug/net48/nativehost.exe"))
+        var start = new ProcessStartInfo("mono", exe ?? Path.Combine(Root, "src/bin/Debug/net48/nativehost.exe"))
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
@@ -32,6 +34,21 @@ public class NativeHostTests
 
     static string SignInMessage(int port) =>
         "{\"api\": \"http://127.0.0.1:" + port + "/\", \"domain\": \"example.test\"}";
+
+    // The built program beside a USB key whose certificate is issued to the given holder.
+    static string ExeWithKeyHolder(string holder)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "otherkey")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(Root, "src/bin/Debug/net48")))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), true);
+        var name = new X500DistinguishedNameBuilder();
+        name.AddCommonName(holder);
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest(name.Build(), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        File.WriteAllBytes(Path.Combine(dir, "usbkey.pfx"), cert.ExportPkcs12(Pkcs12ExportPbeParameters.Pkcs12TripleDesSha1, ""));
+        return Path.Combine(dir, "nativehost.exe");
+    }
 
     static int FreePort()
     {
@@ -64,6 +81,11 @@ public class NativeHostTests
             var (reply, _) = Send(SignInMessage(port));
 
             Assert.Equal("{\"result\":{\"holder\":\"Test Key Holder\"},\"success\":true}", reply);
+
+            // A double quote in the signed text, from the random characters or the certificate's name, stays valid JSON.
+            (reply, _) = Send(SignInMessage(port), ExeWithKeyHolder("Key \"Holder\""));
+
+            Assert.Equal("{\"result\":{\"holder\":\"Key \\\"Holder\\\"\"},\"success\":true}", reply);
         }
         finally
         {
