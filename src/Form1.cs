@@ -204,9 +204,7 @@ namespace nativehost
             string randStr = ReadRandomString(12);
             signText = axIB_USBKEY1.concat(randStr, signText, "");
 
-            signText = axIB_USBKEY1.dataSignCertEx(signText, "1", "0");
-
-            String signedData = signText;
+            String signedData = axIB_USBKEY1.dataSignCertEx(signText, "1", "0");
             String cert = axIB_USBKEY1.readCert("3", "1");
 
             string[] CN_parts = certCN.Split('\\');
@@ -264,8 +262,7 @@ namespace nativehost
                 using (HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse)
                 {
                     StreamReader streamResponse = new StreamReader(httpWebResponse.GetResponseStream());
-                    string sendReceive = streamResponse.ReadToEnd();
-                    return sendReceive;
+                    return streamResponse.ReadToEnd();
                 }
             }
             catch (Exception)
