@@ -201,7 +201,7 @@ namespace nativehost
             string signText = axIB_USBKEY1.concat(certCN, "", "");
 
             //Generate random string
-            string randStr = ReadRandomString(12);
+            string randStr = GenerateRandomString(12);
             signText = axIB_USBKEY1.concat(randStr, signText, "");
 
             String signedData = axIB_USBKEY1.dataSignCertEx(signText, "1", "0");
@@ -216,7 +216,7 @@ namespace nativehost
             Environment.Exit(0);
         }
 
-        private string ReadRandomString(int length)
+        private string GenerateRandomString(int length)
         {
             string allCharsLib = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
             allCharsLib += "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~";
